@@ -114,7 +114,7 @@ namespace PelriRia.ExchangeUtils.MailPrintingService
                 }
 
                 Container.Log(string.Format("{0:G} Task {1} released.", DateTime.Now, task.TaskName),
-                              LogType.Information, default(LogLevel));
+                              LogType.Info, default(LogLevel));
             }
             catch (System.IO.IOException)
             {
@@ -198,7 +198,7 @@ namespace PelriRia.ExchangeUtils.MailPrintingService
             foreach (var taskProvider in this.Container.TaskProviders)
                 taskProvider.StopListen();
 
-            Container.Log(string.Format("{0:G} Worker is paused", DateTime.Now), LogType.Information, default(LogLevel));
+            Container.Log(string.Format("{0:G} Worker is paused", DateTime.Now), LogType.Info, default(LogLevel));
             IsPaused = true;
         }
 
@@ -213,7 +213,7 @@ namespace PelriRia.ExchangeUtils.MailPrintingService
             foreach (var taskProvider in this.Container.TaskProviders)
                 taskProvider.StartListen();
 
-            Container.Log(string.Format("{0:G} Worker is resumed", DateTime.Now), LogType.Information, default(LogLevel));
+            Container.Log(string.Format("{0:G} Worker is resumed", DateTime.Now), LogType.Info, default(LogLevel));
             IsPaused = false;
         }
 
