@@ -501,7 +501,7 @@ namespace PelriRia.ExchangeUtils.MailPrintingService {
             // 
             // Service
             // 
-            ServiceName = "MPrtServ";
+            ServiceName = "PelriRia Mail Printing Service";
 
         }
 

@@ -83,7 +83,7 @@ namespace PelriRia.ExchangeUtils.MailPrintingService.Configuration
         /// <summary>
         /// A missing attribute reads as false.
         /// </summary>
-        [ConfigurationProperty("taskInSeparateProcess", IsRequired = false)]
+        [ConfigurationProperty("taskInSeparateProcess", IsRequired = false, DefaultValue = false)]
         public bool TaskInSeparateProcess
         {
             get
@@ -97,9 +97,9 @@ namespace PelriRia.ExchangeUtils.MailPrintingService.Configuration
         }
 
         /// <summary>
-        /// With no DefaultValue, a missing attribute reads as the TimeSpan default, which is zero.
+        /// A missing attribute reads as zero.
         /// </summary>
-        [ConfigurationProperty("taskExecTimeout", IsRequired = false)]
+        [ConfigurationProperty("taskExecTimeout", IsRequired = false, DefaultValue = "00:00:00")]
         [TypeConverter(typeof(TimeSpanConverter))]
         public TimeSpan TaskExecutionTimeout
         {
@@ -126,9 +126,9 @@ namespace PelriRia.ExchangeUtils.MailPrintingService.Configuration
         }
 
         /// <summary>
-        /// With no DefaultValue, a missing attribute reads as zero.
+        /// A missing attribute reads as zero.
         /// </summary>
-        [ConfigurationProperty("serviceRecyclingInterval", IsRequired = false)]
+        [ConfigurationProperty("serviceRecyclingInterval", IsRequired = false, DefaultValue = "00:00:00")]
         [TypeConverter(typeof(TimeSpanConverter))]
         public TimeSpan ServiceRecyclingInterval
         {
