@@ -95,6 +95,10 @@ namespace Tests
         {
             Run("mono-service", string.Format("-l:\"{0}\" -d:\"{1}\" {2}", Path.Combine(Root, "service.lock"), Bin, ExeName));
             WaitFor(() => Log.Contains("Create recycling task"), "the service's start");
+            // mono-service handles SIGTERM only once OnStart has returned.
+            string status = "/proc/" + File.ReadAllText(Path.Combine(Root, "service.lock")).Trim() + "/status";
+            WaitFor(() => (Convert.ToUInt64(File.ReadAllLines(status).First(l => l.StartsWith("SigCgt:")).Substring(7).Trim(), 16) & 0x4000) != 0,
+                    "the service's SIGTERM handler");
         }
 
         public void Stop()
