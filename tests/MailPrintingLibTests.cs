@@ -54,12 +54,9 @@ namespace Tests
             var defaults = PrintingSettings.FromXml(XmlReader.Create(new StringReader("<PrintingSettings />")));
             Assert.Equal(1, defaults.Copies);
             Assert.Equal(PrintingSettings.PrintOrientation.Portrait, defaults.Orientation);
-            Assert.NotEqual(defaults.ToString(), settings.ToString());
-            settings.TopMargin = 0;
-            Assert.NotEqual(defaults.ToString(), settings.ToString());
-            settings.Copies = 1;
-            settings.Orientation = PrintingSettings.PrintOrientation.Portrait;
-            Assert.Equal(defaults.ToString(), settings.ToString());
+            // ToString feeds the task's Guid, so settings that differ in one margin differ there too.
+            Assert.Equal(new PrintingSettings().ToString(), defaults.ToString());
+            Assert.NotEqual(new PrintingSettings {RightMargin = 1}.ToString(), defaults.ToString());
         }
 
         [Fact]

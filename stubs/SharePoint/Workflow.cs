@@ -183,13 +183,11 @@ namespace System.Workflow.Runtime
         /// Executes each enabled activity in order, each with a context of its own; an exception
         /// ends the run and is thrown to the caller.
         /// </summary>
-        public Guid RunWorkflow(CompositeActivity workflow)
+        public void RunWorkflow(CompositeActivity workflow)
         {
             if (workflow == null)
                 throw new ArgumentNullException("workflow");
-            var instanceId = Guid.NewGuid();
-            Run(workflow, instanceId);
-            return instanceId;
+            Run(workflow, Guid.NewGuid());
         }
 
         private void Run(Activity activity, Guid instanceId)

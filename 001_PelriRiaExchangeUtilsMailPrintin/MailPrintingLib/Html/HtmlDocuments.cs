@@ -18,16 +18,16 @@ namespace PelriRia.ExchangeUtils.MailPrintingLib.Html
     /// </summary>
     public class HtmlDocument : IDocument
     {
+        /// <param name="html">the page</param>
+        /// <param name="templateType">its layout; A4 portrait, the only one, is LibreOffice's default page here</param>
         public HtmlDocument(string html, PrintTemplateType templateType)
         {
             if (html == null)
                 throw new ArgumentNullException("html");
             Html = html;
-            TemplateType = templateType;
         }
 
         public string Html { get; private set; }
-        public PrintTemplateType TemplateType { get; private set; }
 
         public DocumentType DocumentType
         {

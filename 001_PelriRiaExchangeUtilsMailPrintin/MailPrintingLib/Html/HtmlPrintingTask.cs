@@ -50,7 +50,7 @@ namespace PelriRia.ExchangeUtils.MailPrintingLib.Html
         /// <summary>
         /// The page to print: the document as HTML with the mail headers at the top of its body.
         /// </summary>
-        public string GetHtml()
+        private string GetHtml()
         {
             string html;
             if (Document is HtmlDocument)

@@ -43,7 +43,7 @@ namespace PelriRia.ExchangeUtils.MailPrintingLib.Office.Base
         /// <param name="sourcePath">file to convert</param>
         /// <param name="inputFilter">import filter, or null for the one that fits the file</param>
         /// <param name="convertTo">soffice's --convert-to value</param>
-        public string ConvertToPdf(CommonTaskSettings settings, string sourcePath, string inputFilter, string convertTo)
+        internal string ConvertToPdf(CommonTaskSettings settings, string sourcePath, string inputFilter, string convertTo)
         {
             if (settings == null)
                 throw new ArgumentNullException("settings");
