@@ -91,10 +91,10 @@ namespace Tests
                 foreach (var office in new[] {"txt odt", "csv ods"}.Select(o => o.Split(' ')))
                 {
                     run.AddDocument("office." + office[0], "Office cell " + office[1]);
-                    RunTool("soffice", string.Format("--headless --convert-to {0} --outdir \"{1}\" \"{1}/office.{2}\"", office[1], run.Spool, office[0]));
+                    ServiceRun.Run("soffice", string.Format("--headless --convert-to {0} --outdir \"{1}\" \"{1}/office.{2}\"", office[1], run.Spool, office[0]));
                 }
                 string pngBase = Path.Combine(run.Spool, "image");
-                RunTool("pdftoppm", string.Format("-png -r 20 -singlefile \"{0}\" \"{1}\"", Path.Combine(run.Spool, "doc.pdf"), pngBase));
+                ServiceRun.Run("pdftoppm", string.Format("-png -r 20 -singlefile \"{0}\" \"{1}\"", Path.Combine(run.Spool, "doc.pdf"), pngBase));
 
                 string headers = "<MailHeaders from='alice@example.com' to='bob@example.com' subject='Greetings' date='2026-12-14T10:00:00' />";
                 string taskFile = run.WriteTaskFile(new[] {"html", "doc.html", "HTML", "", headers},
@@ -161,17 +161,6 @@ namespace Tests
             {
                 return Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData),
                                     "TaskScheduler", "PelriRia Ltd", "FenmeBex Printing Service Recycling Task.task");
-            }
-        }
-
-        private static string RunTool(string tool, string arguments)
-        {
-            using (var process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(tool, arguments)
-                                                                      {UseShellExecute = false, RedirectStandardOutput = true}))
-            {
-                string output = process.StandardOutput.ReadToEnd();
-                process.WaitForExit();
-                return output;
             }
         }
     }

@@ -93,7 +93,10 @@ namespace Tests
 
         public void Start()
         {
-            Run("mono-service", string.Format("-l:\"{0}\" -d:\"{1}\" {2}", Path.Combine(Root, "service.lock"), Bin, ExeName));
+            // Not through Run: the daemon it leaves would hold a redirected output open.
+            using (var process = Process.Start(new ProcessStartInfo("mono-service", string.Format("-l:\"{0}\" -d:\"{1}\" {2}", Path.Combine(Root, "service.lock"), Bin, ExeName))
+                                                   {UseShellExecute = false}))
+                process.WaitForExit();
             WaitFor(() => Log.Contains("Create recycling task"), "the service's start");
             // mono-service handles SIGTERM only once OnStart has returned.
             string status = "/proc/" + File.ReadAllText(Path.Combine(Root, "service.lock")).Trim() + "/status";
@@ -127,13 +130,7 @@ namespace Tests
         public static string Pdf(string tool, string file)
         {
             string arguments = tool == "pdftotext" ? "\"{0}\" -" : tool == "pdfimages" ? "-list \"{0}\"" : "\"{0}\"";
-            using (var process = Process.Start(new ProcessStartInfo(tool, string.Format(arguments, file))
-                                                   {UseShellExecute = false, RedirectStandardOutput = true}))
-            {
-                string output = process.StandardOutput.ReadToEnd();
-                process.WaitForExit();
-                return output;
-            }
+            return Run(tool, string.Format(arguments, file));
         }
 
         public static void WaitFor(Func<bool> condition, string what)
@@ -147,10 +144,17 @@ namespace Tests
             }
         }
 
-        private static void Run(string fileName, string arguments)
+        /// <summary>
+        /// Runs a program to its end and returns its output.
+        /// </summary>
+        public static string Run(string fileName, string arguments)
         {
-            using (var process = Process.Start(new ProcessStartInfo(fileName, arguments) {UseShellExecute = false}))
+            using (var process = Process.Start(new ProcessStartInfo(fileName, arguments) {UseShellExecute = false, RedirectStandardOutput = true}))
+            {
+                string output = process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
+                return output;
+            }
         }
 
         public void Dispose()

@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.Text;
+using PelriRia.ExchangeUtils.MailPrintingLib.Office.Base;
 
 namespace PelriRia.ExchangeUtils.MailPrintingLib
 {
@@ -86,6 +88,22 @@ namespace PelriRia.ExchangeUtils.MailPrintingLib
 
             string output = ProcessRunner.Run("lp", arguments.ToString());
             Log(string.Format("{0:G} Task {1}: {2}", DateTime.Now, TaskName, output.Trim()), LogType.Info, LogLevel.Verbose);
+        }
+
+        /// <summary>
+        /// Prints the PDF that OpenOffice makes of a file; see OpenOfficeHost.ConvertToPdf.
+        /// </summary>
+        protected void PrintThroughPdf(string sourcePath, string inputFilter, string convertTo)
+        {
+            string pdfPath = OpenOfficeHost.Current.ConvertToPdf(GetContainer().CommonTaskSettings, sourcePath, inputFilter, convertTo);
+            try
+            {
+                PrintFile(pdfPath);
+            }
+            finally
+            {
+                File.Delete(pdfPath);
+            }
         }
 
         internal static string Quote(string argument)

@@ -4,7 +4,6 @@ using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
 using PelriRia.ExchangeUtils.MailPrintingLib.Images;
-using PelriRia.ExchangeUtils.MailPrintingLib.Office.Base;
 
 namespace PelriRia.ExchangeUtils.MailPrintingLib.Html
 {
@@ -25,21 +24,12 @@ namespace PelriRia.ExchangeUtils.MailPrintingLib.Html
         #region Methods
         public override void Print()
         {
-            var settings = GetContainer().CommonTaskSettings;
-            string htmlPath = Path.Combine(settings.TempFilesPath, Guid.NewGuid() + ".html");
+            string htmlPath = Path.Combine(GetContainer().CommonTaskSettings.TempFilesPath, Guid.NewGuid() + ".html");
             File.WriteAllText(htmlPath, GetHtml(), Encoding.UTF8);
             try
             {
                 // Writer's own HTML import keeps the whole page on the pages that are printed.
-                string pdfPath = OpenOfficeHost.Current.ConvertToPdf(settings, htmlPath, "HTML (StarWriter)", "pdf:writer_pdf_Export");
-                try
-                {
-                    PrintFile(pdfPath);
-                }
-                finally
-                {
-                    File.Delete(pdfPath);
-                }
+                PrintThroughPdf(htmlPath, "HTML (StarWriter)", "pdf:writer_pdf_Export");
             }
             finally
             {

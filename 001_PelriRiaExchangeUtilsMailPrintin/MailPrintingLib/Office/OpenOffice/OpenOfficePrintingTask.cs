@@ -1,6 +1,4 @@
 using System;
-using System.IO;
-using PelriRia.ExchangeUtils.MailPrintingLib.Office.Base;
 
 namespace PelriRia.ExchangeUtils.MailPrintingLib.Office.OpenOffice
 {
@@ -15,16 +13,7 @@ namespace PelriRia.ExchangeUtils.MailPrintingLib.Office.OpenOffice
 
         public override void Print()
         {
-            var document = (OpenOfficeDocumentBase)Document;
-            string pdfPath = OpenOfficeHost.Current.ConvertToPdf(GetContainer().CommonTaskSettings, document.FilePath, null, "pdf");
-            try
-            {
-                PrintFile(pdfPath);
-            }
-            finally
-            {
-                File.Delete(pdfPath);
-            }
+            PrintThroughPdf(((OpenOfficeDocumentBase)Document).FilePath, null, "pdf");
         }
     }
 }
