@@ -30,6 +30,19 @@ namespace Tests
             Assert.Empty(history);
         }
 
+        [Fact]
+        public void TwoPrintDocumentSteps_EachPrintsItsOwnDocumentOnItsOwnPrinter()
+        {
+            var history = new List<SPWorkflowHistoryEventType>();
+            string uls = RunWorkflow(history, new SetPrintOptions {Copies = 1, Pages = "ALL", Orientation = 0},
+                                     new PrintDocument {Url = "http://intranet/a.docx", PrinterName = "A"},
+                                     new PrintDocument {Url = "http://intranet/b.docx", PrinterName = "B"});
+
+            Assert.Contains("url=http://intranet/a.docx, printer=A,", uls);
+            Assert.Contains("url=http://intranet/b.docx, printer=B,", uls);
+            Assert.Empty(history);
+        }
+
         [Theory]
         [InlineData(0, "1-3", 0, "Copies parameter")]
         [InlineData(1, "1-", 0, "Invalid Pages parameter")]

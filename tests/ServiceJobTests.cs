@@ -151,6 +151,11 @@ namespace Tests
                 ServiceRun.WaitFor(() => run.Log.Contains("Unable to start recycling process"), "the recycling");
                 Assert.Contains("Recycling after 2 tasks", run.Log);
                 Assert.Contains("Worker is paused", run.Log);
+
+                // Without the recycler the worker resumes and prints what is dropped later.
+                run.AddDocument("three.txt", "Recycled three");
+                run.WriteTaskFile(new[] {"r3", "three.txt", "PlainText"});
+                Assert.Contains("Recycled three", ServiceRun.Pdf("pdftotext", run.WaitForPrinted("r3")));
                 run.Stop();
             }
         }

@@ -4,6 +4,7 @@ using System.IO;
 using PelriRia.ExchangeUtils.MailPrintingLib;
 using PelriRia.ExchangeUtils.MailPrintingService;
 using PelriRia.ExchangeUtils.MailPrintingService.Configuration;
+using PelriRia.ExchangeUtils.MailPrintingService.TaskProvider;
 using Xunit;
 
 namespace Tests
@@ -67,6 +68,49 @@ namespace Tests
         }
 
         [Fact]
+        public void TaskFile_LaterTaskFails_ItsEarlierTasksAreReturnedWhenReadAgain()
+        {
+            string folder = NewFolder();
+            File.WriteAllText(Path.Combine(folder, "one.txt"), "one");
+            string taskFile = WriteTaskFile(folder, "t1", "one.txt", "t2", "two.txt");
+
+            Assert.Throws<InvalidOperationException>(() => PrintingTaskUtility.TasksFromXml(taskFile));
+            File.WriteAllText(Path.Combine(folder, "two.txt"), "two");
+            Assert.Equal(2, PrintingTaskUtility.TasksFromXml(taskFile).Count);
+        }
+
+        /// <summary>
+        /// A task file locked through its retry is reported and the scan goes on; a start whose scan
+        /// fails can be tried again.
+        /// </summary>
+        [Fact]
+        public void FileTaskProvider_LockedFileOrFailedStart_LosesNoOtherTasks()
+        {
+            string folder = NewFolder();
+            File.WriteAllText(Path.Combine(folder, "one.txt"), "one");
+            File.WriteAllText(Path.Combine(folder, "two.txt"), "two");
+            string locked = WriteTaskFile(folder, "t1", "one.txt");
+            WriteTaskFile(folder, "t2", "two.txt");
+            var errors = new List<Exception>();
+            var provider = new FileTaskProvider(new ProviderContainer(errors), new Dictionary<string, string> {{"path", folder}});
+            var received = new List<string>();
+            provider.NewTask += (sender, e) => received.Add(e.Task.TaskName);
+
+            using (new FileStream(locked, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+                provider.StartListen();
+            Assert.Equal(new[] {"t2"}, received);
+            Assert.IsAssignableFrom<IOException>(Assert.Single(errors));
+
+            provider.StopListen();
+            Directory.Move(folder, folder + ".moved");
+            Assert.Throws<DirectoryNotFoundException>(() => provider.StartListen());
+            Directory.Move(folder + ".moved", folder);
+            provider.StartListen();
+            Assert.Equal(new[] {"t2", "t1"}, received);
+            provider.StopListen();
+        }
+
+        [Fact]
         public void Recycling_DayIntervalRepeatsDaily_HourIntervalRepeatsWithinDay()
         {
             ServiceRecyclingUtility.ApplyRecycling(TimeSpan.FromDays(2) + TimeSpan.FromHours(5), "svc", "/tmp/service.log");
@@ -89,6 +133,21 @@ namespace Tests
             Directory.CreateDirectory(folder);
             PrintingTaskUtility.DocBasePath = folder;
             return folder;
+        }
+
+        private class ProviderContainer : ITaskProviderContainer
+        {
+            private readonly List<Exception> m_errors;
+
+            public ProviderContainer(List<Exception> errors)
+            {
+                m_errors = errors;
+            }
+
+            public void ProcessException(Exception ex)
+            {
+                m_errors.Add(ex);
+            }
         }
 
         /// <summary>

@@ -332,6 +332,7 @@ namespace PelriRia.ExchangeUtils.MailPrintingService
 
             using (var sr = new StreamReader(path))
                 using (var xr = XmlReader.Create(sr))
+                try
                 {
                     // If no PrintingTask element exists, TaskFromXml throws because the reader is
                     // not on an element.
@@ -361,6 +362,18 @@ namespace PelriRia.ExchangeUtils.MailPrintingService
                         }
 
                     } while (xr.ReadToNextSibling("PrintingTask"));
+                }
+                catch
+                {
+                    // Tasks registered before a later one failed are unregistered again, so the
+                    // next read of the file returns them instead of treating them as known.
+                    foreach (var registered in tasks)
+                    {
+                        s_taskFiles.Remove(registered);
+                        s_tasksHash[path].Remove(registered);
+                        ReleaseDocument(registered, false);
+                    }
+                    throw;
                 }
 
             return tasks;

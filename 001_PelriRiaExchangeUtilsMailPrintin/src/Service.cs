@@ -55,11 +55,13 @@ namespace PelriRia.ExchangeUtils.MailPrintingService {
                     string.Format("{0:G} Recycling after {1} tasks", DateTime.Now, curProcTaskCount),
                     EventLogEntryType.Information);
                 // The worker is paused before the recycler starts so no new task begins while the
-                // service is being restarted.
+                // service is being restarted; it resumes when the recycler can't be started.
                 m_worker.Pause();
-                if(!ServiceRecyclingUtility.StartRecyclingProcess(ServiceName, FullLogPath))
+                if(!ServiceRecyclingUtility.StartRecyclingProcess(ServiceName, FullLogPath)) {
                     SaveLogLoyal(string.Format("{0:G} Unable to start recycling process", DateTime.Now),
                                  EventLogEntryType.Warning);
+                    m_worker.Resume();
+                }
             }
                 // error handling
             catch(Exception ex) {
@@ -358,7 +360,7 @@ namespace PelriRia.ExchangeUtils.MailPrintingService {
 
         /// <summary>
         /// Runs a task in a fresh copy of this executable, passing the task file path; a timeout or
-        /// positive exit code becomes an exception for the caller.
+        /// non-zero exit code becomes an exception for the caller.
         /// </summary>
         void IPrintingTaskSeparateProcessExecutor.RunTask(IPrintingTask task) {
             if(task == null)
@@ -386,9 +388,9 @@ namespace PelriRia.ExchangeUtils.MailPrintingService {
                         taskProcess.Kill();
                     throw new System.TimeoutException("Task process was terminated by timeout.");
                 }
-                // Only positive exit codes count as failure; Main uses 1 for missing arguments and
-                // 2 for a failed task.
-                if(taskProcess.ExitCode > 0)
+                // Any non-zero exit code counts as failure: Main uses 1 for missing arguments and
+                // 2 for a failed task, and a crashed or killed child gives others.
+                if(taskProcess.ExitCode != 0)
                     throw new InvalidOperationException(
                         string.Format("Task process was terminated with error. Exit code {0}", taskProcess.ExitCode));
                 Log(string.Format("{0:G} Task process ended.", DateTime.Now), LogType.Info, LogLevel.Verbose);

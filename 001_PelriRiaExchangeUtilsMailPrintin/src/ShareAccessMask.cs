@@ -12,6 +12,6 @@ namespace PelriRia.ExchangeUtils.MailPrintingService
         Change = 0x1301BF,
 
         //Read: 1179817
-        Read = 0x120089
+        Read = 0x1200A9
     }
 }

@@ -159,8 +159,9 @@ namespace PrintingActivities
 
         /// <summary>
         /// Walks from the immediate parent up to the root, visiting every enabled child at each
-        /// level, including steps placed after this one and this activity itself. Later matches
-        /// overwrite earlier values in the shared options, so the step nearest the root wins.
+        /// level, including steps placed after this one and this activity itself, but no other step
+        /// of this activity's own type. Later matches overwrite earlier values in the shared
+        /// options, so the step nearest the root wins.
         /// </summary>
         protected void ScanForPrintingOptions()
         {
@@ -170,7 +171,7 @@ namespace PrintingActivities
                 foreach (Activity activity in current.EnabledActivities)
                 {
                     var act = activity as PrintingActivityBase;
-                    if (act != null)
+                    if (act != null && (act == this || act.GetType() != GetType()))
                     {
                         var type = act.GetType().Name;
                         ULS.Information(ULS.LogCategory.CoreServices, String.Format("Validating arguments for {0}.", type));

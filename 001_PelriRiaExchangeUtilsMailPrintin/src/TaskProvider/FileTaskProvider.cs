@@ -73,9 +73,17 @@ namespace PelriRia.ExchangeUtils.MailPrintingService.TaskProvider {
                         // If file is locked add task by second attempt
                     catch(IOException) {
                         // A locked file gets one retry after about a second; if it fails again the
-                        // exception leaves this method and the scan ends.
+                        // error is reported and the scan goes on, and a file still locked is tried
+                        // again on the next scan.
                         m_unlockIdle.WaitOne(TimeSpan.FromSeconds(1), true);
-                        tasks.AddRange(PrintingTaskUtility.TasksFromXml(taskFilePath));
+                        try {
+                            tasks.AddRange(PrintingTaskUtility.TasksFromXml(taskFilePath));
+                        }
+                        catch(Exception ex) {
+                            if(!(ex is IOException))
+                                m_filesWithErrors.Add(taskFilePath);
+                            Container.ProcessException(ex);
+                        }
                     }
                         // error handling
                     catch(Exception ex) {

@@ -39,13 +39,20 @@ namespace PelriRia.ExchangeUtils.MailPrintingService.TaskProvider {
         #endregion Properties
         #region StartListen/StopListen
         /// <summary>
-        /// The flag is set before the internal start, so a second call during start-up also throws.
+        /// The flag is set before the internal start, so a second call during start-up also throws;
+        /// a start that fails clears it again.
         /// </summary>
         public void StartListen() {
             if (IsListening)
                 throw new TaskProviderException("Listening already started");
             IsListening = true;
-            StartListenInternal();
+            try {
+                StartListenInternal();
+            }
+            catch {
+                IsListening = false;
+                throw;
+            }
         }
 
         /// <summary>
