@@ -137,8 +137,8 @@ namespace PelriRia.ExchangeUtils.MailPrintingService
                 }
                 catch (IOException)
                 {
-                    // This event is never signalled in the shown code, so in practice it acts as a
-                    // one-second sleep between attempts.
+                    // This event is never signalled, so in practice it acts as a one-second sleep
+                    // between attempts.
                     s_unlockIdle.WaitOne(TimeSpan.FromSeconds(1), true);
                     continue;
                 }
@@ -194,22 +194,22 @@ namespace PelriRia.ExchangeUtils.MailPrintingService
             
             string docFile = null;
             var docType = DocumentType.HTML;
-            var taskName = xr.GetAttribute("name");
+            var taskName = xr.GetAttribute(XMLConsts.NameXmlAttrName);
             if(String.IsNullOrEmpty(taskName))
                 throw new InvalidOperationException("Parsing XML failed: attribute name does not exist");
 
             // Reads until this task's end tag, so the reader is left on </PrintingTask> for the
             // ReadToNextSibling call in TasksFromXml.
-            while (xr.Read() && (xr.NodeType != XmlNodeType.EndElement || xr.Name != "PrintingTask"))
+            while (xr.Read() && (xr.NodeType != XmlNodeType.EndElement || xr.Name != XMLConsts.TaskXmlElementName))
             {
                 if(xr.NodeType != XmlNodeType.Element)
                     continue;
 
                 #region Document
 
-                if (xr.Name.Equals("Document"))
+                if (xr.Name.Equals(XMLConsts.DocumentXmlElementName))
                 {
-                    docFile = xr.GetAttribute("file");
+                    docFile = xr.GetAttribute(XMLConsts.FileXmlAttrName);
                     if(String.IsNullOrEmpty(docFile))
                         throw new InvalidOperationException("Parsing XML failed: file attribute does not exist");
 
@@ -222,7 +222,7 @@ namespace PelriRia.ExchangeUtils.MailPrintingService
                             throw new InvalidOperationException("Parsing XML failed: file attribute points outside of the documents folder");
                     }
 
-                    var stype = xr.GetAttribute("type");
+                    var stype = xr.GetAttribute(XMLConsts.TypeXmlAttrName);
                     if(String.IsNullOrEmpty(stype))
                         throw new InvalidOperationException("Parsing XML failed: type attribute does not exist");
                     // Enum.Parse is case sensitive and throws on unknown names; numeric strings
@@ -237,19 +237,19 @@ namespace PelriRia.ExchangeUtils.MailPrintingService
                 #endregion
 
                 #region PrintingSettings
-                if (xr.Name.Equals("PrintingSettings"))
+                if (xr.Name.Equals(XMLConsts.PrintingSettingsXmlElementName))
                     settings = PrintingSettings.FromXml(xr);
                 #endregion
 
                 #region MailHeaders
-                if (xr.Name.Equals("MailHeaders"))
+                if (xr.Name.Equals(XMLConsts.HeadersXmlElementName))
                     headers = MailHeaders.FromXml(xr);
                 #endregion
                 
                 #region AdditionalParameters
                 // ReadToDescendant returns false for an empty element, so no parameters are added
                 // in that case.
-                if (xr.Name.Equals("AdditionalParameters") && xr.ReadToDescendant("AddParameter"))
+                if (xr.Name.Equals(XMLConsts.AdditionalParamsXmlElementName) && xr.ReadToDescendant("AddParameter"))
                 {
                     do
                     {
@@ -336,7 +336,7 @@ namespace PelriRia.ExchangeUtils.MailPrintingService
                 {
                     // If no PrintingTask element exists, TaskFromXml throws because the reader is
                     // not on an element.
-                    xr.ReadToFollowing("PrintingTask");
+                    xr.ReadToFollowing(XMLConsts.TaskXmlElementName);
 
                     do
                     {
@@ -361,7 +361,7 @@ namespace PelriRia.ExchangeUtils.MailPrintingService
                             throw new InvalidOperationException("Task file and task hash does not synchronized");
                         }
 
-                    } while (xr.ReadToNextSibling("PrintingTask"));
+                    } while (xr.ReadToNextSibling(XMLConsts.TaskXmlElementName));
                 }
                 catch
                 {
