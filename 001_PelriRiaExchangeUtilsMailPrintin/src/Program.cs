@@ -3,6 +3,7 @@ using System.ServiceProcess;
 using System.IO;
 using System.ComponentModel.Design;
 using PelriRia.ExchangeUtils.MailPrintingLib;
+using PelriRia.ExchangeUtils.MailPrintingService.Configuration;
 using PelriRia.ExchangeUtils.MailPrintingService.TaskProvider;
 
 namespace PelriRia.ExchangeUtils.MailPrintingService {
@@ -39,7 +40,7 @@ namespace PelriRia.ExchangeUtils.MailPrintingService {
 
         private const string RecyclingTaskPath = "FenmeBex Printing Service Recycling Task";
         private const string TaskDescription = "Recycling FenmeBex Printing Service"; 
-        private const string PelririaFolder = "PelriRia Ltd";
+        private const string PelririaFolder = Globals.CompanyName;
         private static readonly string RecyclerExeName = Path.Combine(Service.CurrentDirectory, "mprtrecycler.exe");
         private const string BatchFileName = "recycling.bat"; 
         #endregion Fields

@@ -121,7 +121,7 @@ namespace PelriRia.ExchangeUtils.MailPrintingService {
             try {
                 SaveLogLoyal(
                     string.Format("===== {0} v.{1} started =====",
-                                  "FenmeBex Printing Service",
+                                  Globals.ProductName,
                                   Assembly.GetExecutingAssembly().GetName().Version),
                     EventLogEntryType.Information);
                 SaveLogLoyal(OSInfo.GetFullInfoString(), EventLogEntryType.Information);
@@ -147,7 +147,7 @@ namespace PelriRia.ExchangeUtils.MailPrintingService {
                 m_worker.Stop();
                 SaveLogLoyal(
                     string.Format("===== {0} v.{1} stopped =====",
-                                  "FenmeBex Printing Service",
+                                  Globals.ProductName,
                                   Assembly.GetExecutingAssembly().GetName().Version),
                     EventLogEntryType.Information);
             }
@@ -464,7 +464,7 @@ namespace PelriRia.ExchangeUtils.MailPrintingService {
         private string GetTempFilesPath() {
             string commonAppDataPath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
             string resultPath = Path.Combine(commonAppDataPath,
-                                             string.Format(@"{0}\{1}\Temp\", "PelriRia Ltd", "FenmeBex Printing Service"));
+                                             string.Format(@"{0}\{1}\Temp\", Globals.CompanyName, Globals.ProductName));
             if(!Directory.Exists(resultPath))
                 Directory.CreateDirectory(resultPath);
             return resultPath;
