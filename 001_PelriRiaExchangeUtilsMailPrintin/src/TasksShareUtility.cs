@@ -139,7 +139,7 @@ namespace PelriRia.ExchangeUtils.MailPrintingService
             ace["AceFlags"] = 3; // Container_inherit + object_inherit
             // Allow is 0 and Deny is 1 in both AccessControlType and the WMI AceType, so the enum
             // value passes straight through.
-            ace["AceType"] = (UInt32)(int)controlType;
+            ace["AceType"] = (UInt32)controlType;
             ace["Trustee"] = trustee;
             
             // Get share object

@@ -185,13 +185,13 @@ namespace PelriRia.ExchangeUtils.MailPrintingService.Configuration
         /// </summary>
         [ConfigurationProperty("parameters", IsRequired = true)]
         [TypeConverter(typeof(StringDictionaryTypeConverter))]
-        public System.Collections.Generic.Dictionary<string, string> Parameters
+        public Dictionary<string, string> Parameters
         {
-            get { return (System.Collections.Generic.Dictionary<string, string>)this["parameters"]; }
+            get { return (Dictionary<string, string>)this["parameters"]; }
             set { this["parameters"] = value; }
         }
 
-        public PelriRia.ExchangeUtils.MailPrintingService.TaskProvider.TaskProviderBase GetTaskProvider(PelriRia.ExchangeUtils.MailPrintingService.TaskProvider.ITaskProviderContainer container)
+        public TaskProvider.TaskProviderBase GetTaskProvider(TaskProvider.ITaskProviderContainer container)
         {
             // Checked here so the failure names the parameter instead of surfacing later inside
             // the provider.
@@ -330,10 +330,10 @@ namespace PelriRia.ExchangeUtils.MailPrintingService.Configuration
             return ((TaskProviderElement)element).ProviderType;
         }
 
-        public IEnumerable<PelriRia.ExchangeUtils.MailPrintingService.TaskProvider.TaskProviderBase> GetTaskProviders(TaskProvider.ITaskProviderContainer container)
+        public IEnumerable<TaskProvider.TaskProviderBase> GetTaskProviders(TaskProvider.ITaskProviderContainer container)
         {
             if(container == null) throw new ArgumentNullException("container");
-            List<PelriRia.ExchangeUtils.MailPrintingService.TaskProvider.TaskProviderBase> providerList = new List<PelriRia.ExchangeUtils.MailPrintingService.TaskProvider.TaskProviderBase>(); 
+            List<TaskProvider.TaskProviderBase> providerList = new List<TaskProvider.TaskProviderBase>(); 
             // Builds the whole list eagerly, so a single unsupported provider type throws before
             // any provider is returned.
             foreach (object elem in this)

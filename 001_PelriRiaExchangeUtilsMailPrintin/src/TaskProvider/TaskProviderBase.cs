@@ -7,7 +7,7 @@ namespace PelriRia.ExchangeUtils.MailPrintingService.TaskProvider {
     internal abstract class TaskProviderBase {
         #region Fields
         private bool m_isListening;
-        private readonly object m_sync = new object{};
+        private readonly object m_sync = new object();
         #endregion Fields
         #region Constructor
         public TaskProviderBase(ITaskProviderContainer container, Dictionary<string, string> parameters) {
