@@ -26,7 +26,7 @@ namespace Tests
             Spool = Directory.CreateDirectory(Path.Combine(Root, "spool")).FullName;
             Prefix = Path.GetFileName(Root) + "-";
             string baseDir = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/');
-            string built = Path.GetFullPath(Path.Combine(baseDir, "../../../../001_PelriRiaExchangeUtilsMailPrintin/src/bin",
+            string built = Path.GetFullPath(Path.Combine(baseDir, "../../../../MailPrintingService/bin",
                                                          Path.GetFileName(Path.GetDirectoryName(baseDir)), "net48"));
             Directory.CreateDirectory(Bin);
             foreach (var file in Directory.GetFiles(built))
