@@ -114,11 +114,11 @@ namespace PelriRia.ExchangeUtils.MailPrintingService
                 }
 
                 Container.Log(string.Format("{0:G} Task {1} released.", DateTime.Now, task.TaskName),
-                              LogType.Info, default(LogLevel));
+                              LogType.Info, LogLevel.None);
             }
             catch (System.IO.IOException)
             {
-                Container.Log(string.Format("{0:G} Task {1} was spooled successfully, but didn't fully released.", DateTime.Now, task.TaskName), LogType.Error, default(LogLevel));
+                Container.Log(string.Format("{0:G} Task {1} was spooled successfully, but didn't fully released.", DateTime.Now, task.TaskName), LogType.Error, LogLevel.None);
             }
             catch (Exception ex)
             {
@@ -198,7 +198,7 @@ namespace PelriRia.ExchangeUtils.MailPrintingService
             foreach (var taskProvider in this.Container.TaskProviders)
                 taskProvider.StopListen();
 
-            Container.Log(string.Format("{0:G} Worker is paused", DateTime.Now), LogType.Info, default(LogLevel));
+            Container.Log(string.Format("{0:G} Worker is paused", DateTime.Now), LogType.Info, LogLevel.None);
             IsPaused = true;
         }
 
@@ -213,7 +213,7 @@ namespace PelriRia.ExchangeUtils.MailPrintingService
             foreach (var taskProvider in this.Container.TaskProviders)
                 taskProvider.StartListen();
 
-            Container.Log(string.Format("{0:G} Worker is resumed", DateTime.Now), LogType.Info, default(LogLevel));
+            Container.Log(string.Format("{0:G} Worker is resumed", DateTime.Now), LogType.Info, LogLevel.None);
             IsPaused = false;
         }
 

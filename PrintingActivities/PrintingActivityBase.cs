@@ -80,8 +80,8 @@ namespace PrintingActivities
 
         protected virtual void PrintDocument()
         {
-            PrintingServiceApplication.PrintingServiceClient client = 
-                new PrintingServiceApplication.PrintingServiceClient(Microsoft.SharePoint.SPServiceContext.Current);
+            PrintingServiceClient client = 
+                new PrintingServiceClient(Microsoft.SharePoint.SPServiceContext.Current);
             // The scan creates options if none exist, so after Execute this field is normally
             // non-null.
             if(PrintingOptions!=null)

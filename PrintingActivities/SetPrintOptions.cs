@@ -104,7 +104,7 @@ namespace PrintingActivities
             if (options == null)
                 options = new PrintingOptions();
             options.Copies = Copies;
-            options.Pages = PrintingServiceApplication.PagesCollection.Parse(Pages);
+            options.Pages = PagesCollection.Parse(Pages);
             // Orientation is stored as an int for the designer and cast here; ValidateArguments
             // checks that it is a defined PrintOrientation value.
             options.Orientation = (PrintOrientation)Orientation;
